@@ -24,7 +24,7 @@ public sealed class UpdateService
 
     public async Task<UpdateManifest> GetManifestAsync(CancellationToken ct = default)
     {
-        using var response = await _http.GetAsync(ManifestUrl, ct);
+        using var response = await _http.GetAsync(Environment.GetEnvironmentVariable("LAUNCHER_MANIFEST_URL") ?? ManifestUrl, ct);
         response.EnsureSuccessStatusCode();
         await using var stream = await response.Content.ReadAsStreamAsync(ct);
         return await JsonSerializer.DeserializeAsync<UpdateManifest>(stream, JsonOptions, ct)
