@@ -57,6 +57,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             StatusText.Text = $"Could not check for updates: {ex.Message}";
+            _needsUpdate = false;
             // A failed check still leaves a usable button, so an installed game can be played
             // without the channel and a missing one can retry.
             PrimaryButton.Content = File.Exists(LauncherPaths.GameExe) ? "PLAY OFFLINE" : "RETRY";
