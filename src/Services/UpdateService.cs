@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using static System.Math;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -73,7 +72,7 @@ public sealed class UpdateService
                 readTotal += read;
                 // Clamped, since a stated size smaller than the real body would otherwise go past
                 // 100%.
-                if (total > 0) progress.Report(Clamp(readTotal * 100d / total, 0, 100));
+                if (total > 0) progress.Report(Math.Clamp(readTotal * 100d / total, 0, 100));
             }
         }
 
