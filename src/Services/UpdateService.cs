@@ -65,10 +65,11 @@ public sealed class UpdateService
             await using var input = await response.Content.ReadAsStreamAsync(ct);
             await using var output = new FileStream(LauncherPaths.DownloadFile, FileMode.Create, FileAccess.Write, FileShare.None, 1048576, true);
             var buffer = new byte[1048576];
-            long readTotal = 0, read;
+            long readTotal = 0;
+            int read;
             while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)) > 0)
             {
-                await output.WriteAsync(buffer.AsMemory(0, (int)read), ct);
+                await output.WriteAsync(buffer.AsMemory(0, read), ct);
                 readTotal += read;
                 // Clamped, since a stated size smaller than the real body would otherwise go past
                 // 100%.
