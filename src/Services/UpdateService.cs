@@ -40,8 +40,8 @@ public sealed class UpdateService
     }
 
     /// <summary>
-    /// If either string fails to parse, no update is reported; for example "1.2" against "1.10"
-    /// compares 2 with 10 and is not newer.
+    /// If either string fails to parse, no update is reported. Parts compare as numbers, so "1.2"
+    /// against "1.10" compares 2 with 10 and is not newer.
     /// </summary>
     public static bool IsNewer(string remote, string local) =>
         Version.TryParse(remote, out var r) && Version.TryParse(local, out var l) && r > l;
